@@ -133,6 +133,18 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
     {
         public string SiteConfigUrl { get; }
     }
+    public interface ISiteConfigurationKeyProvider
+    {
+        /// <summary>
+        /// returns the key that decrypts the site configuration service address.
+        /// </summary>
+        string GetAccessProviderKey();
+
+        /// <summary>
+        /// returns the gateway api key for the given build.
+        /// </summary>
+        string GetSatdGatewayApiKey(string build);
+    }
 
     /// <summary>
     /// The daily schedule name is a fixed constant, so code that registers the job and code that
