@@ -43,9 +43,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
             SharedAgent.RegisterForEvent(SiteConfigurationEvents.SiteConfigurationSaved.ToString(), OnSaved);
             Manager = new SiteConfigurationManager(SharedAgent);
             Manager.OnStartPlugin();
-            // The service's cache lives as long as the process: each test starts with it empty.
-            typeof(SiteConfigurationService).GetField("_siteConfigurationCache", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(Service, null);
+            ClearCache();
         }
 
         public SiteConfigurationManager Manager { get; }
@@ -65,6 +63,15 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
             (Timer)typeof(SiteConfigurationManager).GetField("_siteConfigTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Manager);
 
         public bool HalfHourlyJobRegistered => Scheduler.Jobs.ContainsKey(EScheduleEventName.HalfHourlySiteConfigurationJob.ToString());
+
+        /// <summary>
+        /// The service's cache lives as long as the process, as after a restart of the agent it is empty.
+        /// </summary>
+        public void ClearCache()
+        {
+            typeof(SiteConfigurationService).GetField("_siteConfigurationCache", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(Service, null);
+        }
 
         public void Raise(string eventName, object tag = null)
         {

@@ -1,4 +1,5 @@
 using Torritix.SupportAssist.Client.DomainModel;
+using Torritix.SupportAssist.Client.Utilities;
 using Torritix.SupportAssist.Client.DomainModel.Registration.Args;
 using System;
 using System.Reflection;
@@ -30,7 +31,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
             Assert.Equal("Site Configuration Plugin", info.PluginName);
             Assert.Equal("1.0", info.PluginVersion);
             Assert.Equal(new Guid("7520c881-24ca-4299-9aeb-c23cd5dbba5b"), info.PluginGuid);
-            Assert.Equal(EServiceType.SiteConfiguration, harness.Manager.GetServiceTypeAsync().Result);
+            Assert.Equal(EServiceType.SiteConfiguration, harness.Manager.GetServiceTypeAsync().GetAsyncResult());
         }
 
         [Fact]
