@@ -416,7 +416,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 return;
             }
             //Check if Site Configuration is done
-            string siteConfig = CentralDataStore.GetSiteConfigSettingValueAsync(ESiteConfigSettings.LastSitconfigRunDateTime).GetAsyncResult();
+            string siteConfig = CentralDataStore.GetSiteConfigSettingValueAsync(ESiteConfigSettings.LastUpdated).GetAsyncResult();
 
             // Empty means no sync has run since registration, so the first sync is scheduled in 10
             // minutes.

@@ -732,19 +732,19 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 var schedules = CentralDataStore.GetScheduleScanDetailsAsync().GetAsyncResult() ?? new();
                 // Schedules are matched by the enum name of the scan. Only the first match of each
                 // name is used.
-                var swSchedule = schedules.FirstOrDefault(x => x.ScanName == EScheduleScanName.Software.ToString());
+                var swSchedule = schedules.FirstOrDefault(x => x.ScanName == EScheduleScanName.SystemOptimization.ToString());
                 if (swSchedule != null)
                 {
                     scanSchedules.SwScanFrequency = swSchedule.FrequencyPeriod.ToString();
                     scanSchedules.StartTime = swSchedule.StartTime;
                     scanSchedules.EndTime = swSchedule.EndTime;
                 }
-                var hwSchedule = schedules.FirstOrDefault(x => x.ScanName == EScheduleScanName.Hardware.ToString());
+                var hwSchedule = schedules.FirstOrDefault(x => x.ScanName == EScheduleScanName.HardwareScan.ToString());
                 if (hwSchedule != null)
                 {
                     scanSchedules.HwScanFrequency = hwSchedule.FrequencyPeriod.ToString();
                 }
-                var driverSchedule = schedules.FirstOrDefault(x => x.ScanName == EScheduleScanName.DriverDownloadAndInstall.ToString());
+                var driverSchedule = schedules.FirstOrDefault(x => x.ScanName == EScheduleScanName.DriversDownloads.ToString());
                 if (driverSchedule != null)
                 {
                     scanSchedules.DriverScanFrequency = driverSchedule.FrequencyPeriod.ToString();

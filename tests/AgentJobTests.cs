@@ -18,7 +18,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
 
         private static void SyncOlderThanRegistration(JsonNode state)
         {
-            state["siteConfigSettings"]["LastSitconfigRunDateTime"] = "100";
+            state["siteConfigSettings"]["LastUpdated"] = "100";
             state["appSettings"]["LastSuccessfulRegistrationTimeStamp"] = "200";
         }
 
@@ -72,6 +72,19 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
 
             Assert.True(harness.HalfHourlyJobRegistered);
             Assert.Null(harness.SiteConfigTimer);
+        }
+
+        [Fact]
+        public void Start_AfterASyncNewerThanTheLastRegistration_SchedulesNothing()
+        {
+            using var harness = new AgentHarness(state =>
+            {
+                state["siteConfigSettings"]["LastUpdated"] = "300";
+                state["appSettings"]["LastSuccessfulRegistrationTimeStamp"] = "200";
+            });
+
+            Assert.Null(harness.SiteConfigTimer);
+            Assert.False(harness.HalfHourlyJobRegistered);
         }
 
         [Theory]

@@ -91,10 +91,15 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
             harness.Manager.SyncSiteConfigurationAsync().GetAsyncResult();
             harness.ClearCache();
 
-            var configuration = harness.Service.GetSiteConfiguration(ESiteConfigQueryOptions.Preferences);
-            Assert.Equal("TOKEN", configuration.Preferences.PiiSettings);
-            Assert.True(configuration.Preferences.CanApplySmartDriverModel);
-            Assert.Null(configuration.ScanSchedules);
+            var configuration = harness.Service.GetSiteConfiguration(ESiteConfigQueryOptions.ScanSchedules);
+            var schedules = harness.Store.Read(s => s.ScheduleScans);
+            string PeriodOf(EScheduleScanName scanName) => schedules.Find(x => x.ScanName == scanName.ToString()).FrequencyPeriod.ToString();
+            Assert.Equal(PeriodOf(EScheduleScanName.SystemOptimization), configuration.ScanSchedules.SwScanFrequency);
+            Assert.Equal(PeriodOf(EScheduleScanName.HardwareScan), configuration.ScanSchedules.HwScanFrequency);
+            Assert.Equal(PeriodOf(EScheduleScanName.DriversDownloads), configuration.ScanSchedules.DriverScanFrequency);
+            Assert.Equal(("09:00:00", "17:30:00"), (configuration.ScanSchedules.StartTime, configuration.ScanSchedules.EndTime));
+            Assert.Equal("true", configuration.ScanSchedules.EnableBackgroundScan);
+            Assert.Null(configuration.Preferences);
             Assert.Null(configuration.Active);
         }
 

@@ -369,9 +369,6 @@ namespace Torritix.SupportAssist.Client.DomainModel
 
     public enum EScheduleScanName
     {
-        Software,
-        Hardware,
-        DriverDownloadAndInstall,
         SystemOptimization,
         HardwareScan,
         DriversDownloads
@@ -402,7 +399,6 @@ namespace Torritix.SupportAssist.Client.DomainModel
     {
         Active,
         LastUpdated,
-        LastSitconfigRunDateTime,
         ScheduleDriverInstallStartTime,
         ScheduleDriverInstallEndTime,
         SanitizationPackageUrl,
