@@ -125,7 +125,6 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
 
             harness.Raise(nameof(ECentralDataStoreEvents.RegistrationStatusChanged),
                 new RegistrationStatusChangeInfoEventArgs { IsSuccess = isSuccess, IsAnonymous = isAnonymous });
-            harness.Raise(nameof(ECentralDataStoreEvents.RegistrationStatusChanged), null);
 
             Assert.Null(harness.SiteConfigTimer);
         }

@@ -53,7 +53,12 @@ namespace Torritix.SupportAssist.Agent
                         Console.WriteLine("saved: " + manager.IsSavedConfigurationAvailableAsync().GetAsyncResult());
                         break;
                     case "config":
-                        ESiteConfigQueryOptions options = words.Length > 1 ? Enum.Parse<ESiteConfigQueryOptions>(words[1]) : ESiteConfigQueryOptions.All;
+                        ESiteConfigQueryOptions options = ESiteConfigQueryOptions.All;
+                        if (words.Length > 1 && !Enum.TryParse(words[1], true, out options))
+                        {
+                            Console.WriteLine(Usage);
+                            break;
+                        }
                         ISiteConfigurationService service = SiteConfigurationDependencyResolver.Instance.ServiceProvider.GetService<ISiteConfigurationService>();
                         Console.WriteLine("config: " + JsonSerializer.Serialize(service.GetSiteConfiguration(options)));
                         break;

@@ -375,7 +375,8 @@ namespace Torritix.SupportAssist.Client.DomainModel
     }
 
     /// <summary>
-    /// What GetSiteConfiguration returns: the whole stored configuration or one section.
+    /// What GetSiteConfiguration returns: the whole stored configuration or one section. The
+    /// manager's and the service interface's combinations both ask for the whole one (All).
     /// </summary>
     [Flags]
     public enum ESiteConfigQueryOptions
