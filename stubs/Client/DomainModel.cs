@@ -1,7 +1,6 @@
 // Replaces the client's Torritix.SupportAssist.Client.DomainModel: the site configuration, the stored records and the enums that the plug-in uses.
+using Torritix.SupportAssist.Client.Utilities;
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json.Serialization;
 
 namespace Torritix.SupportAssist.Client.DomainModel
@@ -283,7 +282,7 @@ namespace Torritix.SupportAssist.Client.DomainModel
         {
             if (piiSetting == "TOKEN" && HostName != null)
             {
-                return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(HostName)));
+                return ChecksumValidatorUtility.GetCheckSumValue(HostName);
             }
             return HostName;
         }
