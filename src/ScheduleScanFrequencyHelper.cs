@@ -89,13 +89,12 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             switch (scanType)
             {
                 case EScanScheduled.Weekly:
-                    // Random.Next has an exclusive upper bound, so weekly gives 0 to 5, never 6.
-                    n = rnd.Next(0, 6);
+                    // Random.Next has an exclusive upper bound, so weekly gives 0 to 6.
+                    n = rnd.Next(0, 7);
                     break;
                 case EScanScheduled.Monthly:
-                    // Gives 1 to 28, since 29 is excluded, so the replacement with 99 on the next
-                    // line never fires.
-                    n = rnd.Next(1, 29);
+                    // Gives 1 to 29, and 29 is replaced with 99 on the next line.
+                    n = rnd.Next(1, 30);
                     n = n == 29 ? 99 : n;
                     break;
                 case EScanScheduled.Quarterly:

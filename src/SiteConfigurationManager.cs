@@ -138,11 +138,14 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
         }
 
         /// <summary>
-        /// Un-Subscribe to IOTSiteConfigurationChanged event, when site configuration plugin stops.
+        /// Un-Subscribe to IOTSiteConfigurationChanged event, stop the timer and detach the half-hourly
+        /// job, when site configuration plugin stops. OnStartPlugin schedules again from stored state.
         /// </summary>
         public void OnStopPlugin()
         {
             UnsubscribeToSiteConfigurationChanged();
+            StopSiteConfigurationTimer();
+            _agent.UnregisterForEvent(EScheduleEventName.HalfHourlySiteConfigurationJob.ToString(), HalfHourlySiteConfigurationJob);
         }
 
         /// <summary>

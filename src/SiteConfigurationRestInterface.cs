@@ -87,7 +87,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 {
 
                     _logger.Error($"Error occurred in while fetching Site Configuration | Error : {errorMessage}");
-                    return siteConfigurationResponse;
+                    return null;
 
                 }
                 // Both settings are written only after a successful fetch, so the stored flag
@@ -151,14 +151,16 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             {
                 string countryCode = string.Empty;
 
-                using (ManagementObjectCollection objMgmtOS = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                using (ManagementObjectCollection objMgmtOS = searcher.Get())
                 {
                     if (objMgmtOS.Count > 0)
                     {
                         // CountryCode may carry extra values after '|'; only the first part is
-                        // compared. A null CountryCode leaves countryCode null, and the Equals
-                        // call below throws, so the catch returns false.
-                        countryCode = ((string)objMgmtOS?.Cast<ManagementBaseObject>()?.First()["CountryCode"])?.Split('|')[0];
+                        // compared. A null CountryCode leaves countryCode null, which matches no
+                        // code, so the time zone checks still decide.
+                        using ManagementBaseObject operatingSystem = objMgmtOS?.Cast<ManagementBaseObject>()?.First();
+                        countryCode = ((string)operatingSystem["CountryCode"])?.Split('|')[0];
                     }
                     else
                     {
@@ -167,7 +169,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 }
                 // Any one of three signals marks China: country code 86, or the local standard
                 // time zone name in English or Chinese.
-                if (countryCode.Equals("86") ||
+                if (string.Equals(countryCode, "86") ||
                     TimeZoneInfo.Local.StandardName.Equals("China Standard Time") ||
                     TimeZoneInfo.Local.StandardName.Equals("中国标准时间"))
                 {

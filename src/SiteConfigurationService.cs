@@ -19,15 +19,15 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
     /// <summary>
     /// Settings service for the site configuration. It downloads the configuration, checks it and
     /// stores it in the central data store, and it can rebuild a SiteConfigurationInfo from what is
-    /// stored. The last rebuilt copy is held as serialized JSON in a SecureString.
+    /// stored. The last copy rebuilt with every section is held as serialized JSON in a SecureString.
     /// </summary>
     [SupportedOSPlatform("windows")]
     public class SiteConfigurationService : ISiteConfigurationService
     {
         /// <summary>
-        /// Holds the JSON of the last SiteConfigurationInfo built from the database. Null means
-        /// there is nothing cached. A successful sync sets it back to null, so the next read
-        /// rebuilds it from the store.
+        /// Holds the JSON of the last SiteConfigurationInfo built from the database with every
+        /// section. Null means there is nothing cached. A successful sync sets it back to null, so
+        /// the next read rebuilds it from the store.
         /// </summary>
         SecureString _siteConfigurationCache = null;
         private readonly ILogger _logger = LogManager.GetLogger(typeof(SiteConfigurationService));
@@ -124,8 +124,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
         {
             // First, check config is there in cache
             SiteConfigurationInfo siteConfiguration = GetConfigurationFromCache();
-            // A cached copy is returned whatever the options are. If the cache was built with
-            // options other than All, some of its sections can be null.
+            // A cached copy, which holds every section, is returned whatever the options are.
             if (siteConfiguration != null)
             {
                 return siteConfiguration;
@@ -159,10 +158,12 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
 
             PopulateDataSanitizationInfo(options, result);
 
-            // The result is cached even when only some sections were filled in. Later calls with
-            // ESiteConfigQueryOptions.All will then get the partial copy until a sync clears the
-            // cache.
-            UpdateCache(result);
+            // Only a copy with every section is cached, so a later call with
+            // ESiteConfigQueryOptions.All never gets a partial copy.
+            if (options == ESiteConfigQueryOptions.All)
+            {
+                UpdateCache(result);
+            }
 
             return result;
         }
@@ -183,9 +184,8 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 return false;
             }
             DeviceDetails deviceDetails = CentralDataStore.GetDeviceDetailsAsync().GetAsyncResult();
-            // DeviceDetails is dereferenced here without a null check. TriggerVersionUpdate does
-            // check it for null.
-            if (string.IsNullOrEmpty(deviceDetails.ServiceTag))
+            // Missing device details count as a missing service tag.
+            if (string.IsNullOrEmpty(deviceDetails?.ServiceTag))
             {
                 _logger.Error("ServiceTag not available. Could not sync site configuration.");
                 RaiseSiteConfigurationError(SiteConfigurationErrorCodes.ServiceTagNotAvailable);
@@ -226,9 +226,9 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 TriggerVersionUpdate();
                 long timestamp = DateTime.Now.ToUnixTimeStamp();
                 _logger.Info($"Site configuration details saved successfully at {timestamp}.");
-                // This save is not awaited. The cache is set to null right after the timestamp is
-                // written, so the next GetSiteConfiguration rebuilds from the database.
-                CentralDataStore.SaveSiteConfigSettingValueAsync(ESiteConfigSettings.LastUpdated, timestamp.ToString());
+                // The cache is set to null right after the timestamp is written, so the next
+                // GetSiteConfiguration rebuilds from the database.
+                CentralDataStore.SaveSiteConfigSettingValueAsync(ESiteConfigSettings.LastUpdated, timestamp.ToString()).GetAsyncResult();
                 _logger.Debug("Clearing Cache.");
                 _siteConfigurationCache = null;
                 return true;
@@ -390,15 +390,14 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
         {
             if (siteConfiguration.RemoteActions != null)
             {
-                // These saves are not awaited. The same two values are also written as preferences
-                // in SavePreferenceSettings.
-                CentralDataStore.SaveSiteConfigSettingValueAsync(ESiteConfigSettings.ScheduleDriverInstallStartTime, siteConfiguration.RemoteActions.StartTime);
-                CentralDataStore.SaveSiteConfigSettingValueAsync(ESiteConfigSettings.ScheduleDriverInstallEndTime, siteConfiguration.RemoteActions.EndTime);
+                // The same two values are also written as preferences in SavePreferenceSettings.
+                CentralDataStore.SaveSiteConfigSettingValueAsync(ESiteConfigSettings.ScheduleDriverInstallStartTime, siteConfiguration.RemoteActions.StartTime).GetAsyncResult();
+                CentralDataStore.SaveSiteConfigSettingValueAsync(ESiteConfigSettings.ScheduleDriverInstallEndTime, siteConfiguration.RemoteActions.EndTime).GetAsyncResult();
             }
             else
             {
-                CentralDataStore.DeleteSiteConfigSettingValueAsync(ESiteConfigSettings.ScheduleDriverInstallStartTime);
-                CentralDataStore.DeleteSiteConfigSettingValueAsync(ESiteConfigSettings.ScheduleDriverInstallEndTime);
+                CentralDataStore.DeleteSiteConfigSettingValueAsync(ESiteConfigSettings.ScheduleDriverInstallStartTime).GetAsyncResult();
+                CentralDataStore.DeleteSiteConfigSettingValueAsync(ESiteConfigSettings.ScheduleDriverInstallEndTime).GetAsyncResult();
             }
         }
 
@@ -478,7 +477,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 // true. Missing or unparsable values count as false.
                 var showLogoFlag = siteConfiguration.UserInteraction.EnableApplicationUI.GetBoolValueFromString(false)
                    && siteConfiguration.UserInteraction.Notifications.GetBoolValueFromString(false);
-                CentralDataStore.SaveAppSettingValueAsync(EAppSetting.ShowLogo, showLogoFlag.ToString());
+                CentralDataStore.SaveAppSettingValueAsync(EAppSetting.ShowLogo, showLogoFlag.ToString()).GetAsyncResult();
 
             }
             #endregion
@@ -614,9 +613,9 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                     
                     CentralDataStore.SaveRegistrationErrorAsync(error).GetAsyncResult();
                 }
-                // This save is not awaited. The stored text is the bool's ToString, "True" or
-                // "False", which PopulateIsActiveFlag parses back with ToNullableBool.
-                CentralDataStore.SaveSiteConfigSettingValueAsync(ESiteConfigSettings.Active, siteConfiguration.Active.ToString());
+                // The stored text is the bool's ToString, "True" or "False", which
+                // PopulateIsActiveFlag parses back with ToNullableBool.
+                CentralDataStore.SaveSiteConfigSettingValueAsync(ESiteConfigSettings.Active, siteConfiguration.Active.ToString()).GetAsyncResult();
             }
             else
             {
@@ -767,7 +766,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                     CleanFiles = CentralDataStore.GetPreferenceValueAsync(EPreference.CleanFiles).GetAsyncResult(),
                     TunePerformance = CentralDataStore.GetPreferenceValueAsync(EPreference.TunePerformance).GetAsyncResult(),
                     NetworkOptimization = CentralDataStore.GetPreferenceValueAsync(EPreference.NetworkOptimization).GetAsyncResult(),
-                    RemoveVirusAndMalware = CentralDataStore.GetPreferenceValueAsync(EPreference.RunSatdVirusAndMalwareRemoval).GetAsyncResult()
+                    RemoveVirusAndMalware = CentralDataStore.GetPreferenceValueAsync(EPreference.RemoveSharedVirusAndMalware).GetAsyncResult()
                 };
                 siteConfiguration.SoftwareOptimization = softwareOptimization;
             }

@@ -81,9 +81,6 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
         public void Dispose()
         {
             Manager.OnStopPlugin();
-            SiteConfigTimer?.Stop();
-            SharedAgent.UnregisterForEvent(EScheduleEventName.HalfHourlySiteConfigurationJob.ToString(),
-                (EventHandler<EventManagerArgs>)Delegate.CreateDelegate(typeof(EventHandler<EventManagerArgs>), Manager, "HalfHourlySiteConfigurationJob"));
             SharedAgent.UnregisterForEvent(SiteConfigurationEvents.SiteConfigurationError.ToString(), OnError);
             SharedAgent.UnregisterForEvent(SiteConfigurationEvents.SiteConfigurationSaved.ToString(), OnSaved);
             File.Delete(_statePath);

@@ -1,5 +1,7 @@
 using Torritix.SupportAssist.Client.DomainModel;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
@@ -31,16 +33,23 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
         }
 
         [Theory]
-        [InlineData(EScanScheduled.Weekly, 0, 5)]
-        [InlineData(EScanScheduled.Monthly, 1, 28)]
+        [InlineData(EScanScheduled.Weekly, 0, 6)]
+        [InlineData(EScanScheduled.Monthly, 1, 28, 99)]
         [InlineData(EScanScheduled.Quarterly, 1, 89)]
         [InlineData(EScanScheduled.None, 0, 0)]
-        public void RandomScheduleFrequencyPeriod_StaysInItsRange(EScanScheduled scanType, int low, int high)
+        public void RandomScheduleFrequencyPeriod_DrawsEveryValueOfItsRange(EScanScheduled scanType, int low, int high, int lastDay = -1)
         {
-            for (int i = 0; i < 1000; i++)
+            var expected = new SortedSet<int>(Enumerable.Range(low, high - low + 1));
+            if (lastDay > 0)
             {
-                Assert.InRange(_frequencyHelper.GetRandomScheduleFrequencyPeriod(scanType), low, high);
+                expected.Add(lastDay);
             }
+            var drawn = new SortedSet<int>();
+            for (int i = 0; i < 5000; i++)
+            {
+                drawn.Add(_frequencyHelper.GetRandomScheduleFrequencyPeriod(scanType));
+            }
+            Assert.Equal(expected, drawn);
         }
 
         [Fact]

@@ -82,7 +82,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
         }
 
         [Fact]
-        public void ReadBack_GivesNullBeforeASync_AndOneSectionAlone()
+        public void ReadBack_GivesNullBeforeASync_OneSectionAlone_ThenEverySection()
         {
             using var harness = new AgentHarness();
             Serve();
@@ -101,10 +101,16 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
             Assert.Equal("true", configuration.ScanSchedules.EnableBackgroundScan);
             Assert.Null(configuration.Preferences);
             Assert.Null(configuration.Active);
+
+            var whole = harness.Service.GetSiteConfiguration(ESiteConfigQueryOptions.All);
+            Assert.Equal("TOKEN", whole.Preferences.PiiSettings);
+            Assert.True(whole.Active);
+            Assert.Equal("false", whole.SoftwareOptimization.RemoveVirusAndMalware);
         }
 
         public static IEnumerable<object[]> Failures => new[]
         {
+            new object[] { "no device details", SiteConfigurationErrorCodes.ServiceTagNotAvailable },
             new object[] { "no service tag", SiteConfigurationErrorCodes.ServiceTagNotAvailable },
             new object[] { "no access token", SiteConfigurationErrorCodes.JwtNotAvailable },
             new object[] { "unknown device", SiteConfigurationErrorCodes.EmptyServerResponse },
@@ -117,6 +123,10 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration.Tests
         {
             using var harness = new AgentHarness(state =>
             {
+                if (failure == "no device details")
+                {
+                    state["deviceDetails"] = null;
+                }
                 if (failure == "no service tag")
                 {
                     state["deviceDetails"]["serviceTag"] = null;

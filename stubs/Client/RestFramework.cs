@@ -14,8 +14,8 @@ namespace Torritix.SupportAssist.Client.RestFramework
     public interface IRestClient
     {
         /// <summary>
-        /// Sends a GET with the headers and the query parameters; returns the body on success,
-        /// else null with the status or the exception in the error message.
+        /// Sends a GET with the headers and the query parameters; returns the body, with the status
+        /// in the error message unless it is a success, or null with the exception in it.
         /// </summary>
         string GetResponseString(string url, Dictionary<string, string> headers, Dictionary<string, string> queryParameters,
             out string errorMessage, out HttpStatusCode statusCode);
@@ -29,8 +29,8 @@ namespace Torritix.SupportAssist.Client.RestFramework
         private static readonly HttpClient _httpClient = new HttpClient();
 
         /// <summary>
-        /// Sends a GET with the headers and the query parameters; returns the body on success,
-        /// else null with the status or the exception in the error message.
+        /// Sends a GET with the headers and the query parameters; returns the body, with the status
+        /// in the error message unless it is a success, or null with the exception in it.
         /// </summary>
         public string GetResponseString(string url, Dictionary<string, string> headers, Dictionary<string, string> queryParameters,
             out string errorMessage, out HttpStatusCode statusCode)
@@ -56,7 +56,6 @@ namespace Torritix.SupportAssist.Client.RestFramework
                 if (!response.IsSuccessStatusCode)
                 {
                     errorMessage = $"{(int)statusCode} {statusCode}";
-                    return null;
                 }
                 return response.Content.ReadAsStringAsync().GetAsyncResult();
             }

@@ -10,7 +10,8 @@ namespace Torritix.SupportAssist.SiteConfigurationServer
 {
     /// <summary>
     /// Answers a GET that carries a bearer token with the configuration of its serviceTag's site,
-    /// read from "&lt;serviceTag&gt;.json" in the sites folder and signed with the given key.
+    /// read from "&lt;serviceTag&gt;.json" in the sites folder and signed with the given key; else
+    /// with 401 or 404 and an error body.
     /// </summary>
     public sealed class SiteConfigurationServer : IDisposable
     {
@@ -68,13 +69,13 @@ namespace Torritix.SupportAssist.SiteConfigurationServer
 
             if (!hasToken)
             {
-                response.StatusCode = (int)HttpStatusCode.Unauthorized;
+                Refuse(response, HttpStatusCode.Unauthorized, "A bearer token is required.");
                 return;
             }
             string sitePath = Path.Combine(_sitesFolder, request.QueryString["serviceTag"] + ".json");
             if (!File.Exists(sitePath))
             {
-                response.StatusCode = (int)HttpStatusCode.NotFound;
+                Refuse(response, HttpStatusCode.NotFound, "No site for this service tag.");
                 return;
             }
 
@@ -85,6 +86,13 @@ namespace Torritix.SupportAssist.SiteConfigurationServer
             byte[] body = Encoding.UTF8.GetBytes("{\"siteConfiguration\":" + configuration + ",\"checkSum\":\"" + signature + "\"}");
             response.ContentType = "application/json";
             response.OutputStream.Write(body);
+        }
+
+        private static void Refuse(HttpListenerResponse response, HttpStatusCode statusCode, string error)
+        {
+            response.StatusCode = (int)statusCode;
+            response.ContentType = "application/json";
+            response.OutputStream.Write(Encoding.UTF8.GetBytes("{\"error\":\"" + error + "\"}"));
         }
     }
 }
