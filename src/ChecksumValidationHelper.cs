@@ -78,7 +78,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             try
             {
                 _logger.Info("Validating Checksum.");
-                string input = SplitAndExtractCommand(serializedResponse);
+                string input = ExtractSiteConfigurationJson(serializedResponse);
                 // A null response object passes a null checksum through; IsChecksumValidated then
                 // returns false through its own catch or the verifier's result.
                 var result = IsChecksumValidated((siteConfigurationResponse?.Checksum), input);
@@ -92,7 +92,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             return res;
         }
 
-        private static string SplitAndExtractCommand(string jsonInput)
+        private static string ExtractSiteConfigurationJson(string jsonInput)
         {
             // The reply is split on the first ',"checkSum":' so index 0 holds everything before
             // the checksum field; this relies on the exact JSON spacing shown in the pattern.

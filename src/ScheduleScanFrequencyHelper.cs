@@ -63,7 +63,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
 
         public TimeSpan GetScheduleScanStartTime(string startTime)
         {
-            if (!TimeSpan.TryParse(startTime, out TimeSpan schedulrScanStartTime))
+            if (!TimeSpan.TryParse(startTime, out TimeSpan scheduleScanStartTime))
             {
                 // Unparsable input falls back to one second past midnight, pairing with the
                 // 23:59:59 default end to cover the whole day.
@@ -71,7 +71,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             }
             else
             {
-                return schedulrScanStartTime;
+                return scheduleScanStartTime;
             }
         }
 
@@ -130,10 +130,10 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             frequencyType.HwScanFrequency = ParseScheduleScanFrequency(siteInformation.ScanSchedules?.HwScanFrequency);
             frequencyType.CommonFrequency = ParseScheduleScanFrequency(siteInformation.ScanSchedules?.Frequency);
 
-            var sscanDetails = CentralDataStore.GetScheduleScanDetailsAsync().GetAsyncResult();
-            var driverScanType = sscanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.DriversDownloads.ToString())?.FrequencyType ?? Client.DomainModel.EScanScheduled.Monthly.ToString();
-            var hwScanType = sscanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.HardwareScan.ToString())?.FrequencyType ?? Client.DomainModel.EScanScheduled.Monthly.ToString();
-            var swScanType = sscanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.SystemOptimization.ToString())?.FrequencyType ?? Client.DomainModel.EScanScheduled.Monthly.ToString();
+            var scanDetails = CentralDataStore.GetScheduleScanDetailsAsync().GetAsyncResult();
+            var driverScanType = scanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.DriversDownloads.ToString())?.FrequencyType ?? Client.DomainModel.EScanScheduled.Monthly.ToString();
+            var hwScanType = scanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.HardwareScan.ToString())?.FrequencyType ?? Client.DomainModel.EScanScheduled.Monthly.ToString();
+            var swScanType = scanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.SystemOptimization.ToString())?.FrequencyType ?? Client.DomainModel.EScanScheduled.Monthly.ToString();
             frequencyType.DriverScanFrequency = frequencyType.DriverScanFrequency == EScanScheduled.None ? ParseScheduleScanFrequency(driverScanType) : frequencyType.DriverScanFrequency;
             frequencyType.SwScanFrequency = frequencyType.SwScanFrequency == EScanScheduled.None ? ParseScheduleScanFrequency(swScanType) : frequencyType.SwScanFrequency;
             frequencyType.HwScanFrequency = frequencyType.HwScanFrequency == EScanScheduled.None ? ParseScheduleScanFrequency(hwScanType) : frequencyType.HwScanFrequency;

@@ -82,8 +82,8 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             serviceCollection.AddSingleton<IEncryptionDecryption>(encryptionDecryption);
             ISiteConfigurationKeyProvider siteConfigKeyProvider = new SiteConfigurationKeyProvider();
             serviceCollection.AddSingleton(siteConfigKeyProvider);
-            var serviceRegistry = CreateUrlRegistry(encryptionDecryption, siteConfigKeyProvider);
-            serviceCollection.AddSingleton(serviceRegistry);
+            var urlRegistry = CreateUrlRegistry(encryptionDecryption, siteConfigKeyProvider);
+            serviceCollection.AddSingleton(urlRegistry);
             serviceCollection.AddSingleton<IScheduleScanFrequencyHelper, ScheduleScanFrequencyHelper>();
             serviceCollection.AddSingleton<IScheduleScanSiteConfigurationHelper, ScheduleScanSiteConfigurationHelper>();
             serviceCollection.AddSingleton<ISiteConfigurationRestInterface, SiteConfigurationRestInterface>();

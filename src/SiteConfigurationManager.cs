@@ -186,7 +186,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                     _logger.Info("Site configuration has been updated.");
 
                     // Read again after the sync so subscribers receive the stored result.
-                    SiteConfigurationInfo updatedConfigurarion =
+                    SiteConfigurationInfo updatedConfiguration =
                         _siteConfigurationService.GetSiteConfiguration(ESiteConfigQueryOptions.SaveConfiguration |
                                          ESiteConfigQueryOptions.OverrideConfiguration);
 
@@ -199,7 +199,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                         Tag = new SiteConfigurationChangedEventArgs
                         {
                             OldConfiguration = existingConfiguration,
-                            NewConfiguration = updatedConfigurarion
+                            NewConfiguration = updatedConfiguration
                         }
                     });
                 }

@@ -448,7 +448,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             {
                 preferences.Add(EPreference.NetworkOptimization, siteConfiguration.SoftwareOptimization.NetworkOptimization);
                 preferences.Add(EPreference.RemoveSharedVirusAndMalware, siteConfiguration.SoftwareOptimization.RemoveVirusAndMalware);
-                preferences.Add(EPreference.BoostPerformance, IsBoostPermanceEnabled(siteConfiguration, SatdPreferenceSection.SoftwareOptimization).ToString());
+                preferences.Add(EPreference.BoostPerformance, IsBoostPerformanceEnabled(siteConfiguration, SatdPreferenceSection.SoftwareOptimization).ToString());
             }
 
             #endregion
@@ -492,7 +492,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 preferences.Add(EPreference.CanRunOnlyNonStressTests, siteConfiguration.ScanSchedules.CanRunOnlyNonStressTests?.ToString() ?? "False");
                 preferences.Add(EPreference.RunSatdNetworkOptimization, siteConfiguration.ScanSchedules.CanRunNetworkOptimization?.ToString() ?? Boolean.TrueString);
                 preferences.Add(EPreference.RunSatdVirusAndMalwareRemoval, siteConfiguration.ScanSchedules.CanRunVirusAndMalware?.ToString() ?? Boolean.TrueString);
-                preferences.Add(EPreference.RunSatdBoostPerformance, IsBoostPermanceEnabled(siteConfiguration, SatdPreferenceSection.ScanSchedule).ToString());
+                preferences.Add(EPreference.RunSatdBoostPerformance, IsBoostPerformanceEnabled(siteConfiguration, SatdPreferenceSection.ScanSchedule).ToString());
             }
 
             #endregion
@@ -516,7 +516,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
         /// <param name="siteConfigurationInfo">Instance of SiteConfigurationInfo</param>
         /// <param name="preferenceSection">Section of the configuration to check</param>
         /// <returns>Is the boost performance option enabled</returns>
-        private static bool IsBoostPermanceEnabled(SiteConfigurationInfo siteConfigurationInfo, SatdPreferenceSection preferenceSection)
+        private static bool IsBoostPerformanceEnabled(SiteConfigurationInfo siteConfigurationInfo, SatdPreferenceSection preferenceSection)
         {
             bool result = false;
 
@@ -655,12 +655,12 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             if (options == ESiteConfigQueryOptions.All || options == ESiteConfigQueryOptions.PCMonitoring)
             {
                 PCMonitoringInfo pcMonitoring = new PCMonitoringInfo();
-                WarrantyDetails warrantyDetais = CentralDataStore.GetWarrantyAsync().GetAsyncResult();
-                if (warrantyDetais != null)
+                WarrantyDetails warrantyDetails = CentralDataStore.GetWarrantyAsync().GetAsyncResult();
+                if (warrantyDetails != null)
                 {
                     // With no warranty record, IsElevated keeps the default value of
                     // PCMonitoringInfo.
-                    pcMonitoring.IsElevated = warrantyDetais.IsElevated;
+                    pcMonitoring.IsElevated = warrantyDetails.IsElevated;
                 }
                 siteConfiguration.PCMonitoring = pcMonitoring;
             }
@@ -791,10 +791,10 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 // The value is read from the DisplayRebootRequired preference. Save stores
                 // SuppressRebootNotification under that same key, so the meaning is kept as it
                 // goes round.
-                var DisplayRebootRequired = CentralDataStore.GetPreferenceValueAsync(EPreference.DisplayRebootRequired).GetAsyncResult();
-                userInteraction.SuppressRebootNotification = DisplayRebootRequired.ToNullableBool();
-                var disableRemoteScanNotfication = CentralDataStore.GetPreferenceValueAsync(EPreference.DisplayRemoteScanToast).GetAsyncResult();
-                userInteraction.SuppressRemoteScanNotification = disableRemoteScanNotfication.ToNullableBool();
+                var displayRebootRequired = CentralDataStore.GetPreferenceValueAsync(EPreference.DisplayRebootRequired).GetAsyncResult();
+                userInteraction.SuppressRebootNotification = displayRebootRequired.ToNullableBool();
+                var disableRemoteScanNotification = CentralDataStore.GetPreferenceValueAsync(EPreference.DisplayRemoteScanToast).GetAsyncResult();
+                userInteraction.SuppressRemoteScanNotification = disableRemoteScanNotification.ToNullableBool();
                 siteConfiguration.UserInteraction = userInteraction;
             }
         }
@@ -809,10 +809,10 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             if (options == ESiteConfigQueryOptions.All || options == ESiteConfigQueryOptions.DataSanitization)
             {
                 DataSanitizationInfo dataSanitizationInfo = new DataSanitizationInfo();
-                var SanitizationPackageUrl = CentralDataStore.GetSiteConfigSettingValueAsync(ESiteConfigSettings.SanitizationPackageUrl).GetAsyncResult();
-                dataSanitizationInfo.SanitizationPackageUrl = SanitizationPackageUrl;
-                var LearnMoreNotificationUrl = CentralDataStore.GetSiteConfigSettingValueAsync(ESiteConfigSettings.LearnMoreNotificationUrl).GetAsyncResult();
-                dataSanitizationInfo.LearnMoreNotificationUrl = LearnMoreNotificationUrl;
+                var sanitizationPackageUrl = CentralDataStore.GetSiteConfigSettingValueAsync(ESiteConfigSettings.SanitizationPackageUrl).GetAsyncResult();
+                dataSanitizationInfo.SanitizationPackageUrl = sanitizationPackageUrl;
+                var learnMoreNotificationUrl = CentralDataStore.GetSiteConfigSettingValueAsync(ESiteConfigSettings.LearnMoreNotificationUrl).GetAsyncResult();
+                dataSanitizationInfo.LearnMoreNotificationUrl = learnMoreNotificationUrl;
                 siteConfiguration.DataSanitizationInfo = dataSanitizationInfo;
             }
         }
