@@ -81,8 +81,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 string input = ExtractSiteConfigurationJson(serializedResponse);
                 // A null response object passes a null checksum through; IsChecksumValidated then
                 // returns false through its own catch or the verifier's result.
-                var result = IsChecksumValidated((siteConfigurationResponse?.Checksum), input);
-                res = result;
+                res = IsChecksumValidated(siteConfigurationResponse?.Checksum, input);
                 _logger.Info($"ValidateChecksum completed : {res}");
             }
             catch (Exception ex)

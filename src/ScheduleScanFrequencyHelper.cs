@@ -131,9 +131,9 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
             frequencyType.CommonFrequency = ParseScheduleScanFrequency(siteInformation.ScanSchedules?.Frequency);
 
             var scanDetails = CentralDataStore.GetScheduleScanDetailsAsync().GetAsyncResult();
-            var driverScanType = scanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.DriversDownloads.ToString())?.FrequencyType ?? Client.DomainModel.EScanScheduled.Monthly.ToString();
-            var hwScanType = scanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.HardwareScan.ToString())?.FrequencyType ?? Client.DomainModel.EScanScheduled.Monthly.ToString();
-            var swScanType = scanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.SystemOptimization.ToString())?.FrequencyType ?? Client.DomainModel.EScanScheduled.Monthly.ToString();
+            var driverScanType = scanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.DriversDownloads.ToString())?.FrequencyType ?? EScanScheduled.Monthly.ToString();
+            var hwScanType = scanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.HardwareScan.ToString())?.FrequencyType ?? EScanScheduled.Monthly.ToString();
+            var swScanType = scanDetails?.FirstOrDefault(x => x.ScanName == EScheduleScanName.SystemOptimization.ToString())?.FrequencyType ?? EScanScheduled.Monthly.ToString();
             frequencyType.DriverScanFrequency = frequencyType.DriverScanFrequency == EScanScheduled.None ? ParseScheduleScanFrequency(driverScanType) : frequencyType.DriverScanFrequency;
             frequencyType.SwScanFrequency = frequencyType.SwScanFrequency == EScanScheduled.None ? ParseScheduleScanFrequency(swScanType) : frequencyType.SwScanFrequency;
             frequencyType.HwScanFrequency = frequencyType.HwScanFrequency == EScanScheduled.None ? ParseScheduleScanFrequency(hwScanType) : frequencyType.HwScanFrequency;

@@ -96,7 +96,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
         {
             string scanName = eScheduleScan.ToString();
             // Names are compared ignoring case, so a stored "driversdownloads" is not added again.
-            if (!scheduleScans.Any(x => string.Equals(x.ScanName, scanName, System.StringComparison.OrdinalIgnoreCase)))
+            if (!scheduleScans.Any(x => string.Equals(x.ScanName, scanName, StringComparison.OrdinalIgnoreCase)))
                 scheduleScans.Add(new ScheduleScan() { ScanName = scanName, });
         }
 

@@ -3,8 +3,6 @@ using Torritix.SupportAssist.Client.SecurityHelper;
 using Torritix.Client.Framework.Interfaces;
 using Torritix.SupportAssist.Client.RestFramework;
 using Torritix.SupportAssist.Client.ServiceRegistry;
-using IConfigurationRoot = Microsoft.Extensions.Configuration.IConfigurationRoot;
-using IEncryptionDecryption = Torritix.SupportAssist.Client.SecurityHelper.IEncryptionDecryption;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using System;

@@ -381,9 +381,7 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
 
             _logger.Info("Canceling Daily Site Configuration Schedule if any.");
             // Cancel daily site configuration schedule.
-            string siteConfigDailyJob = "SiteConfigurationDailyJob";
-            // Unregistered by this literal name rather than an enum value.
-            Scheduler.UnRegisterAsync(siteConfigDailyJob).GetAsyncResult();
+            Scheduler.UnRegisterAsync(SiteConfigurationConstants.SiteConfigurationDailyScheduleName).GetAsyncResult();
         }
 
         /// <summary>

@@ -94,8 +94,8 @@ namespace Torritix.SupportAssist.Client.Plugin.SiteConfiguration
                 // tracks what the service has already been told.
                 if (isChangeInChinaFlagDetected)
                 {
-                    CentralDataStore.SaveAppSettingValueAsync(Client.DomainModel.EAppSetting.ChinaCountry, isChinaCountry.ToString()).GetAsyncResult();
-                    CentralDataStore.SaveAppSettingValueAsync(Client.DomainModel.EAppSetting.ChinaCountryDetectionFlag, isChinaCountry.ToString()).GetAsyncResult();
+                    CentralDataStore.SaveAppSettingValueAsync(EAppSetting.ChinaCountry, isChinaCountry.ToString()).GetAsyncResult();
+                    CentralDataStore.SaveAppSettingValueAsync(EAppSetting.ChinaCountryDetectionFlag, isChinaCountry.ToString()).GetAsyncResult();
                 }
             }
             catch (Exception ex)
